@@ -46,12 +46,6 @@ namespace EudcTests
             return "<value name=\"" + iName + "\" type=\"" + (iValue is int ? "int" : "string") + "\">" + iValue + "</value>\n";
         }
 
-        public void WriteSettings()
-        {
-            WriteRegistry(Dir, "eudcnoticeservice", Value("EudcCheckFileList", "EudcList.xml") + Value("BroadcastIP", "127.0.0.1")
-                + Value("ListenPort", ListenPort) + Value("SendPort", SendPort) + Value("UpdateBroadcastListenPort", BroadcastPort));
-        }
-
         public static string ServerPaths(string iName)
         {
             return "UNC:\\\\srv\\eudc\\" + iName + "#|#FTP:srv:21:PATH=eudc/" + iName + ":U=user1:P=pass1:PAS=1#|#HTTP:srv:8080:PATH=eudc/" + iName;
@@ -60,7 +54,8 @@ namespace EudcTests
         /// <summary>設定と、iNames の外字ファイル（eudc/ 以下に作成）を並べたリストを書く。</summary>
         public void WriteList(params string[] iNames)
         {
-            WriteSettings();
+            WriteRegistry(Dir, "eudcnoticeservice", Value("EudcCheckFileList", "EudcList.xml") + Value("BroadcastIP", "127.0.0.1")
+                + Value("ListenPort", ListenPort) + Value("SendPort", SendPort) + Value("UpdateBroadcastListenPort", BroadcastPort));
             Common.EudcList iList = new Common.EudcList();
             foreach (string iName in iNames)
             {
@@ -107,19 +102,16 @@ namespace EudcTests
             throw new Xunit.Sdk.XunitException("イベントログに無し: " + iText + "\n" + string.Join("\n", Entries()));
         }
 
-        public void Stop()
+        /// <summary>SIGTERM を送り、終了したかを返す。</summary>
+        public bool Stop()
         {
             Process.Start("kill", "-TERM " + Proc.Id).WaitForExit();
-            Assert.True(Proc.WaitForExit(10000), "mono-service が終了しない");
+            return Proc.WaitForExit(10000);
         }
 
         public void Dispose()
         {
-            if (Proc != null && !Proc.HasExited)
-            {
-                Process.Start("kill", "-TERM " + Proc.Id).WaitForExit();
-                if (!Proc.WaitForExit(10000)) Proc.Kill();
-            }
+            if (Proc != null && !Proc.HasExited && !Stop()) Proc.Kill();
             try { Directory.Delete(Dir, true); } catch { }
         }
 

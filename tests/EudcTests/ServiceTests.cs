@@ -63,7 +63,7 @@ namespace EudcTests
                 iHost.WriteList("A.TTE");
                 iHost.StartReady();
 
-                iHost.Stop();
+                Assert.True(iHost.Stop());
 
                 iHost.WaitEntry("EudcNoticeService Stop");
                 ServiceHost.Hold(ServiceHost.ListenPort).Close();
