@@ -23,13 +23,15 @@ namespace EudcTests
             }
         }
 
-        [Fact]
-        public void Requester_sends_client_listen_port_to_server()
+        [Theory]
+        [InlineData("127.0.0.1")]
+        [InlineData("127.255.255.255")]
+        public void Requester_sends_client_listen_port_to_server(string iBroadcastIP)
         {
             using (ServiceHost iHost = new ServiceHost())
             using (var iServer = ServiceHost.Client(ServiceHost.ListenPort))
             {
-                ServiceHost.WriteRegistry(iHost.Dir, "eudcupdateservice", ServiceHost.Value("ListenPort", ServiceHost.ClientPort) + ServiceHost.Value("BroadcastIP", "127.0.0.1"));
+                ServiceHost.WriteRegistry(iHost.Dir, "eudcupdateservice", ServiceHost.Value("ListenPort", ServiceHost.ClientPort) + ServiceHost.Value("BroadcastIP", iBroadcastIP));
 
                 string iOut = RunRequester(iHost.Dir, ServiceHost.SendPort + " " + ServiceHost.ListenPort);
 

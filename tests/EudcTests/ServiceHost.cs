@@ -26,6 +26,7 @@ namespace EudcTests
 
         public readonly string Dir = Path.Combine(Path.GetTempPath(), "eudc-" + Guid.NewGuid().ToString("N"));
         public Process Proc = null;
+        public string BroadcastIP = "127.0.0.1";
 
         public ServiceHost()
         {
@@ -54,7 +55,7 @@ namespace EudcTests
         /// <summary>設定と、iNames の外字ファイル（eudc/ 以下に作成）を並べたリストを書く。</summary>
         public void WriteList(params string[] iNames)
         {
-            WriteRegistry(Dir, "eudcnoticeservice", Value("EudcCheckFileList", "EudcList.xml") + Value("BroadcastIP", "127.0.0.1")
+            WriteRegistry(Dir, "eudcnoticeservice", Value("EudcCheckFileList", "EudcList.xml") + Value("BroadcastIP", BroadcastIP)
                 + Value("ListenPort", ListenPort) + Value("SendPort", SendPort) + Value("UpdateBroadcastListenPort", BroadcastPort));
             Common.EudcList iList = new Common.EudcList();
             foreach (string iName in iNames)
@@ -117,7 +118,7 @@ namespace EudcTests
 
         public static UdpClient Client(int iPort)
         {
-            UdpClient iClient = new UdpClient(new IPEndPoint(IPAddress.Loopback, iPort));
+            UdpClient iClient = new UdpClient(new IPEndPoint(IPAddress.Any, iPort));
             iClient.Client.ReceiveTimeout = 3000;
             return iClient;
         }

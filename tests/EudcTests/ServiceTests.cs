@@ -38,12 +38,15 @@ namespace EudcTests
             }
         }
 
-        [Fact]
-        public void Changed_file_is_broadcast_alone()
+        [Theory]
+        [InlineData("127.0.0.1")]
+        [InlineData("127.255.255.255")]
+        public void Changed_file_is_broadcast_alone(string iBroadcastIP)
         {
             using (ServiceHost iHost = new ServiceHost())
             using (UdpClient iClient = ServiceHost.Client(ServiceHost.BroadcastPort))
             {
+                iHost.BroadcastIP = iBroadcastIP;
                 iHost.WriteList("A.TTE", "B.TTE");
                 iHost.StartReady();
 

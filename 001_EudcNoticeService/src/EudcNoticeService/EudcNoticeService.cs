@@ -361,6 +361,7 @@ namespace EudcNoticeService
 
             //ローカルIPアドレス、ポートでソケットを作成
             UdpClient u = new UdpClient(s_sendPort);
+            u.EnableBroadcast = true;
             try
             {
                 while (true)

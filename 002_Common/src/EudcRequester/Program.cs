@@ -72,8 +72,8 @@ namespace EudcRequester
             try
             {
                wRegKey = Registry.LocalMachine.OpenSubKey(wReg, false);
-               // When the key is missing nothing is read, so the client port stays 0 and the
-               // broadcast address stays empty, and sending still goes ahead.
+               // When the key is missing nothing is read, and it is reported as an unreadable
+               // settings file.
                if (wRegKey != null)
                 {
                     // A missing value makes ToString throw on null, which is reported as an
@@ -82,6 +82,7 @@ namespace EudcRequester
                     wBroadCast = wRegKey.GetValue("BroadcastIP").ToString();
                     wRegKey.Close();
                 }
+                else throw new Exception("err");
             }
             catch
             {
@@ -106,6 +107,7 @@ namespace EudcRequester
             {
                 // Binding to the given port fixes the source port; 0 lets the system choose one.
                 client = new UdpClient(wPortNum);
+                client.EnableBroadcast = true;
 
                 // The payload is the EUDC01: request tag followed by the client's listen port, for
                 // example "EUDC01:5000".
