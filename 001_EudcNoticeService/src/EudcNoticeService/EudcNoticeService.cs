@@ -51,16 +51,16 @@ namespace EudcNoticeService
         public EudcNoticeService()
         {
             string EVENT_LOG = "EudcService";
-            string SURCE_NAME = "EudcNotice";
+            string SOURCE_NAME = "EudcNotice";
 
             InitializeComponent();
             eventLog1.Log = EVENT_LOG;
-            eventLog1.Source = SURCE_NAME;
+            eventLog1.Source = SOURCE_NAME;
 
             // Create the source, if it does not already exist.
-            if (!EventLog.SourceExists(SURCE_NAME, eventLog1.MachineName))
+            if (!EventLog.SourceExists(SOURCE_NAME, eventLog1.MachineName))
             {
-                EventSourceCreationData data = new EventSourceCreationData(SURCE_NAME, EVENT_LOG);
+                EventSourceCreationData data = new EventSourceCreationData(SOURCE_NAME, EVENT_LOG);
                 data.MachineName = eventLog1.MachineName;
                 EventLog.CreateEventSource(data);
             }
@@ -211,8 +211,8 @@ namespace EudcNoticeService
 
         private static void ReceiveCallback(IAsyncResult ar)
         {
-            UdpClient u = (UdpClient)((UdpState)(ar.AsyncState)).client;
-            IPEndPoint e = (IPEndPoint)((UdpState)(ar.AsyncState)).ep;
+            UdpClient u = ((UdpState)(ar.AsyncState)).client;
+            IPEndPoint e = ((UdpState)(ar.AsyncState)).ep;
         
             try
             {
@@ -302,7 +302,7 @@ namespace EudcNoticeService
                             Match m = r.Match(iUdpData);
                             if (!m.Success) break;
 
-                            if (m.Groups["data"].Value.ToString().IndexOf(Common.Const.REQ1) == 0)
+                            if (m.Groups["data"].Value.IndexOf(Common.Const.REQ1) == 0)
                             {
                                 /*
                                     サーバ外字情報返却要求(EUDC01)
@@ -313,14 +313,14 @@ namespace EudcNoticeService
 
                                 try
                                 {
-                                    iSendPort = int.Parse(m.Groups["data"].Value.ToString().Replace(Common.Const.REQ1, ""));
+                                    iSendPort = int.Parse(m.Groups["data"].Value.Replace(Common.Const.REQ1, ""));
                                     lock(s_SendQueue) s_SendQueue.Enqueue(new QItem(m.Groups["ip"].Value, int.Parse(m.Groups["port"].Value), iSendPort, ""));
                                     ciLogStr += "\nClient return port=" + iSendPort.ToString();
                                     eventLog1.WriteEntry(ciLogStr, EventLogEntryType.Information);
                                 }
                                 catch
                                 {
-                                    ciLogStr += "\nClient return port error!! (" + m.Groups["data"].Value.ToString() + ")";
+                                    ciLogStr += "\nClient return port error!! (" + m.Groups["data"].Value + ")";
                                     eventLog1.WriteEntry(ciLogStr, EventLogEntryType.Error);
                                 }
                             }
@@ -478,28 +478,28 @@ namespace EudcNoticeService
                 m = r.Match(iStr[0]);
                 if (m.Success)
                 {
-                    if (m.Groups["unc"].Value.ToString().Length > 0)
+                    if (m.Groups["unc"].Value.Length > 0)
                     {
-                        iRes += "\nUNC=" + m.Groups["unc"].Value.ToString();
+                        iRes += "\nUNC=" + m.Groups["unc"].Value;
                     }
                 }
                 r = new Regex(Common.Const.REGEX_FTP);
                 m = r.Match(iStr[1]);
                 if (m.Success)
                 {
-                    if (m.Groups["ftp"].Value.ToString().Length > 0)
+                    if (m.Groups["ftp"].Value.Length > 0)
                     {
-                        iRes += "\nFTP=" + m.Groups["ftp"].Value.ToString() + ":" + m.Groups["port"].Value.ToString() + "/" + m.Groups["path"].Value.ToString()
-                            + "　USER=" + m.Groups["user"].Value.ToString();
+                        iRes += "\nFTP=" + m.Groups["ftp"].Value + ":" + m.Groups["port"].Value + "/" + m.Groups["path"].Value
+                            + "　USER=" + m.Groups["user"].Value;
                     }
                 }
                 r = new Regex(Common.Const.REGEX_HTTP);
                 m = r.Match(iStr[2]);
                 if (m.Success)
                 {
-                    if (m.Groups["http"].Value.ToString().Length > 0)
+                    if (m.Groups["http"].Value.Length > 0)
                     {
-                        iRes += "\nHTTP=" + m.Groups["http"].Value.ToString() + ":" + m.Groups["port"].Value.ToString() + "/" + m.Groups["path"].Value.ToString();
+                        iRes += "\nHTTP=" + m.Groups["http"].Value + ":" + m.Groups["port"].Value + "/" + m.Groups["path"].Value;
                     }
                 }
             }
